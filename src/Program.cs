@@ -102,7 +102,7 @@ namespace KoLMafiaUpdate
 				{
 					// File names
 					string filename = string.Format("KoLmafia-{0}.jar", latest);
-					string url = string.Format("https://github.com/kolmafia/kolmafia/releases/download/r{0}/KoLmafia-{0}.jar", latest);
+					string url = string.Format(Update.Site + "/kolmafia/kolmafia/releases/download/r{0}/KoLmafia-{0}.jar", latest);
 					
 					// Does our latest version exist?
 					update.WriteLog(filename + " is the latest version");
@@ -172,6 +172,7 @@ namespace KoLMafiaUpdate
 				Process KoLmafia = new Process();
 				// No executable is named, so the jar opens through the shell's file association.
 				KoLmafia.StartInfo.FileName = "KoLmafia-latest.jar";
+				KoLmafia.StartInfo.UseShellExecute = true;
 				try
 				{
 					KoLmafia.Start();

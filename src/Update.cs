@@ -12,6 +12,8 @@ namespace KoLMafiaUpdate
 	{
 		WebClient client;
 		FileStream log;
+		// The release site; KOLMAFIA_SITE points it elsewhere, such as a local stand-in.
+		public static readonly string Site = Environment.GetEnvironmentVariable("KOLMAFIA_SITE") ?? "https://github.com";
 		
 		public Update()
 		{
@@ -33,10 +35,10 @@ namespace KoLMafiaUpdate
             Stream page;
             try
             {
-                page = client.OpenRead("https://github.com/kolmafia/kolmafia/releases");
+                page = client.OpenRead(Site + "/kolmafia/kolmafia/releases");
             } catch (WebException e)
 			{
-				WriteLog("An error occurred while downloading data from https://github.com/kolmafia/kolmafia/releases");
+				WriteLog("An error occurred while downloading data from " + Site + "/kolmafia/kolmafia/releases");
 				WriteLog("Exception Message: " + e.Message);
 				// Null signals failure to the caller, which checks for it before reading.
 				return null;
@@ -77,6 +79,7 @@ namespace KoLMafiaUpdate
             // middle of the log.
             Byte[] data = new System.Text.UTF8Encoding(true).GetBytes(value);
             log.Write(data, 0, data.Length);
+            log.Flush();
         }
     }
 }
