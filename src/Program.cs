@@ -19,17 +19,17 @@ namespace KoLMafiaUpdate
 			
 			// Each switch matches as a substring, case-insensitively, so "-help" or "-H" also
 			// shows help, and several switches can share one argument.
-			foreach (string file in args)
+			foreach (string arg in args)
 			{
-				if (file.ToLower().Contains("-o"))
+				if (arg.ToLower().Contains("-o"))
 				{
 					rewriteLatest = false;
 				}
-				if (file.ToLower().Contains("-d"))
+				if (arg.ToLower().Contains("-d"))
 				{
 					deleteFiles = false;
 				}
-				if (file.ToLower().Contains("-h"))
+				if (arg.ToLower().Contains("-h"))
 				{
 					update.WriteLog("KoLMafiaUpdate - Written by Sam Example");
 					update.WriteLog("Update to the latest daily build of KoLmafia automatically.");
