@@ -14,7 +14,7 @@ namespace KoLMafiaUpdate
 			update.WriteLog("---------------");
 			update.WriteLog(DateTime.Now.ToString());
 			
-			bool rewriteLatest = true;
+			bool openLatest = true;
 			bool deleteFiles = true;
 			
 			// Each switch matches as a substring, case-insensitively, so "-help" or "-H" also
@@ -23,7 +23,7 @@ namespace KoLMafiaUpdate
 			{
 				if (arg.ToLower().Contains("-o"))
 				{
-					rewriteLatest = false;
+					openLatest = false;
 				}
 				if (arg.ToLower().Contains("-d"))
 				{
@@ -166,7 +166,7 @@ namespace KoLMafiaUpdate
 			}
 				
 			// Launch KoLmafia
-			if (rewriteLatest && File.Exists("KoLmafia-latest.jar"))
+			if (openLatest && File.Exists("KoLmafia-latest.jar"))
 			{
 				update.WriteLog("Running KoLmafia-latest.jar...");
 				Process KoLmafia = new Process();
