@@ -83,7 +83,7 @@ namespace KoLMafiaUpdate
 				List<string> split = new List<string>(line.Split("\"".ToCharArray()));
                 List<string> tags = split.FindAll(s => s.Contains("/tag/r"));
 
-				int latest = 0;;
+				int latest = 0;
 				
 				foreach(string tag in tags)
 				{
